@@ -144,9 +144,9 @@ public class Mod
     /// <summary>
     /// Runs one non-query statement on its own connection, which is always closed in finally. The
     /// text runs exactly as given. Only IOException is logged here; any other exception reaches the
-    /// caller.
+    /// caller. Values given in parameters are bound to the command's @names.
     /// </summary>
-    public void ExecCMD(string dbCommand)
+    public void ExecCMD(string dbCommand, params MySqlParameter[] parameters)
     {
       _logger.LogInformation("[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] Executing Command... - ");
       MySqlConnection dbc = new MySqlConnection();
@@ -158,6 +158,7 @@ public class Mod
         dbcmd.Connection = dbc;
         dbc.Open();
         dbcmd.CommandText = dbCommand;
+        dbcmd.Parameters.AddRange(parameters);
         dbcmd.ExecuteNonQuery();
         _logger.LogInformation("[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] Execute Command Completed Successfully - ");
       }
@@ -173,9 +174,9 @@ public class Mod
 
     /// <summary>
     /// Adds the query's result as a new table in ds. The caller must Reset ds first if it should
-    /// hold only this result.
+    /// hold only this result. Values given in parameters are bound to the command's @names.
     /// </summary>
-    public void FillDS(string dbCommand, System.Data.DataSet ds)
+    public void FillDS(string dbCommand, System.Data.DataSet ds, params MySqlParameter[] parameters)
     {
       _logger.LogInformation("[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] Filling DataSet... - ");
       MySqlConnection dbc = new MySqlConnection();
@@ -189,6 +190,7 @@ public class Mod
         da.SelectCommand = dbcmd;
         dbc.Open();
         dbcmd.CommandText = dbCommand;
+        dbcmd.Parameters.AddRange(parameters);
         da.Fill(ds);
         _logger.LogInformation("[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] Fill DataSet Completed Successfully - ");
       }
