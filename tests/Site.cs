@@ -15,6 +15,8 @@ public static class Site
 {
     static readonly WebApplicationFactory<Program> factory = new WebApplicationFactory<Program>();
     public static readonly Mod M = new Mod(NullLogger.Instance);
+    // Starts the host first: Startup sets DataBase.strCon, which M needs even in the first test.
+    static Site() => factory.CreateClient();
 
     public static HttpClient Client(string user = null, string password = null)
     {
