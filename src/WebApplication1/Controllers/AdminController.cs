@@ -732,7 +732,7 @@ namespace WebApplication1.Controllers
                 DataSet ds2 = new DataSet();
                 m.FillDS("SELECT * FROM Users WHERE UName='" + m.SQLString(Request.Cookies["user"]) + "'", ds2);
 
-                if ((Int32)ds2.Tables[0].Rows[0].ItemArray[5] < 2 && ds.Tables[0].Rows[0].ItemArray[5].ToString() != Request.Cookies["user"])
+                if ((Int32)ds2.Tables[0].Rows[0].ItemArray[6] < 2 && ds.Tables[0].Rows[0].ItemArray[5].ToString() != Request.Cookies["user"])
                 {
                     Response.Redirect("/Admin/Index?NoAdmin=true");
                 }
@@ -762,7 +762,7 @@ namespace WebApplication1.Controllers
 
                 m.FillDS("SELECT * FROM Users WHERE UName='" + m.SQLString(Request.Cookies["user"]) + "'", ds2); 
 
-                if((Int32)ds2.Tables[0].Rows[0].ItemArray[5] < 2 && ds.Tables[0].Rows[0].ItemArray[5].ToString() != Request.Cookies["user"])
+                if((Int32)ds2.Tables[0].Rows[0].ItemArray[6] < 2 && ds.Tables[0].Rows[0].ItemArray[5].ToString() != Request.Cookies["user"])
                 {
                     Response.Redirect("/Admin/Index?NoAdmin=true");
                     return View();
@@ -790,7 +790,7 @@ namespace WebApplication1.Controllers
             m.FillDS("SELECT * FROM News WHERE ID=" + Convert.ToInt32(Request.Form["NewsID"]), ds);
             m.FillDS("SELECT * FROM Users WHERE UName='" + m.SQLString(Request.Cookies["user"]) + "'", ds2);
 
-            if ((Int32)ds2.Tables[0].Rows[0].ItemArray[5] < 2 && ds.Tables[0].Rows[0].ItemArray[5].ToString() != Request.Cookies["user"])
+            if ((Int32)ds2.Tables[0].Rows[0].ItemArray[6] < 2 && ds.Tables[0].Rows[0].ItemArray[5].ToString() != Request.Cookies["user"])
             {
                 Response.Redirect("/Admin/Index?NoAdmin=true");
             } else { 
