@@ -565,7 +565,7 @@ namespace WebApplication1.Controllers
             for (int i = 0; i < 99; i++)
             {
                 if (Convert.ToString(Request.Form["nc" + i]) != null)
-                    m.ExecCMD("INSERT INTO PCat VALUES('" + m.SQLString(Request.Form["nc" + i].ToString()) + "')");
+                    m.ExecCMD("INSERT INTO PCat(NName) VALUES('" + m.SQLString(Request.Form["nc" + i].ToString()) + "')");
             }
 
             m.Refresh();
@@ -594,7 +594,7 @@ namespace WebApplication1.Controllers
             for (int i = 0; i < 99; i++)
             {
                 if (Convert.ToString(Request.Form["nc" + i]) != null)
-                    m.ExecCMD("INSERT INTO NCat VALUES('" + m.SQLString(Request.Form["nc" + i].ToString()) + "')");
+                    m.ExecCMD("INSERT INTO NCat(NName) VALUES('" + m.SQLString(Request.Form["nc" + i].ToString()) + "')");
             }
 
             m.Refresh();
@@ -1017,7 +1017,7 @@ namespace WebApplication1.Controllers
             m.FillDS("SELECT * FROM Pages WHERE PageName='" + m.SQLString(Request.Form["Page"].ToString()) + "'", ds);
             m.FillDS("SELECT * FROM Users WHERE UName='" + m.SQLString(Request.Cookies["user"]) + "'", ds2);
 
-            if ((Int32)ds2.Tables[0].Rows[0].ItemArray[5] < 2 && ds.Tables[0].Rows[0].ItemArray[3].ToString() != Request.Cookies["user"])
+            if ((Int32)ds2.Tables[0].Rows[0].ItemArray[4] < 2 && ds.Tables[0].Rows[0].ItemArray[3].ToString() != Request.Cookies["user"])
             {
                 Response.Redirect("/Admin/Index?NoAdmin=true");
             } else { 
@@ -1052,13 +1052,13 @@ namespace WebApplication1.Controllers
                 m.FillDS("SELECT * FROM Pages WHERE PageName='" + oldPageName + "'", ds);
                 m.FillDS("SELECT * FROM Users WHERE UName='" + m.SQLString(Request.Cookies["user"]) + "'", ds2);
 
-                if ((Int32)ds2.Tables[0].Rows[0].ItemArray[5] < 2 && ds.Tables[0].Rows[0].ItemArray[3].ToString() != Request.Cookies["user"])
+                if ((Int32)ds2.Tables[0].Rows[0].ItemArray[4] < 2 && ds.Tables[0].Rows[0].ItemArray[3].ToString() != Request.Cookies["user"])
                 {
                     Response.Redirect("/Admin/Index?NoAdmin=true");
                     return View();
                 }
 
-                cmd = "UPDATE Pages SET PageName='" + m.SQLString(pageName) + "', Category='" + m.SQLString(pageCat) + "', PT='" + m.SQLString(pageText) + "' WHERE PageName='" + m.SQLString(oldPageName) + "'";
+                cmd = "UPDATE Pages SET PageName='" + m.SQLString(pageName) + "', Category='" + m.SQLString(pageCat) + "', PT='" + m.SQLString(pageText) + "' WHERE PageName='" + oldPageName + "'";
             }
             else
                 cmd = "INSERT INTO Pages VALUES ('" + m.SQLString(pageName) + "', '" + m.SQLString(pageCat) + "', '" + m.SQLString(pageText) + "', '" + m.SQLString(Request.Cookies["user"]) + "')";
@@ -1093,7 +1093,7 @@ namespace WebApplication1.Controllers
                 DataSet ds2 = new DataSet();
                 m.FillDS("SELECT * FROM Users WHERE UName='" + m.SQLString(Request.Cookies["user"]) + "'", ds2);
 
-                if ((Int32)ds2.Tables[0].Rows[0].ItemArray[5] < 2 && ds.Tables[0].Rows[0].ItemArray[3].ToString() != Request.Cookies["user"])
+                if ((Int32)ds2.Tables[0].Rows[0].ItemArray[4] < 2 && ds.Tables[0].Rows[0].ItemArray[3].ToString() != Request.Cookies["user"])
                     Response.Redirect("/Admin/Index?NoAdmin=true");
                 else
                 {
