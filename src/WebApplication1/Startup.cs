@@ -1,9 +1,11 @@
+using System;
 using System.IO;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using MySql.Data.MySqlClient;
 
 namespace WebApplication1
 {
@@ -32,6 +34,14 @@ namespace WebApplication1
             new Mod(loggerFactory.CreateLogger<Mod>()).Refresh();
 
             app.UseStaticFiles();
+            // Every request that is not a static file goes into Traffic (read by the Traffic page).
+            app.Use(async (context, next) =>
+            {
+                new Mod(loggerFactory.CreateLogger<Mod>()).ExecCMD("INSERT INTO Traffic (Clock, IPAddr, Path, Agent) VALUES (@c, @i, @p, @a)",
+                    new MySqlParameter("@c", DateTime.Now), new MySqlParameter("@i", context.Connection.RemoteIpAddress?.ToString()),
+                    new MySqlParameter("@p", context.Request.Path.ToString()), new MySqlParameter("@a", context.Request.Headers["User-Agent"].ToString()));
+                await next(context);
+            });
             app.UseRouting();
             app.UseEndpoints(endpoints =>
             {
