@@ -18,14 +18,13 @@ public class Mod
       }
 
       /// <summary>
-      /// Calendar slot r covers today's date plus r months up to one month after that. If today is
-      /// the 10th, slot 0 runs from the 10th of this month to the 10th of next month, both days
-      /// included.
+      /// Calendar slot r covers the calendar month r months from this one, from its first to its
+      /// last day, both days included.
       /// </summary>
       public async void Refresh(){
         _logger.LogInformation("[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] Refreshing Data...");
-      	DateTime dt1 = DateTime.Today;
-      	DateTime dt2 = DateTime.Today.AddMonths(1);
+      	DateTime dt1 = DateTime.Today.AddDays(1 - DateTime.Today.Day);
+      	DateTime dt2 = dt1.AddMonths(1).AddDays(-1);
 
       	string td1 = dt1.ToString("yyyy-MM-dd"); 
       	string td2 = dt2.ToString("yyyy-MM-dd");
@@ -126,7 +125,7 @@ public class Mod
 		// Move the window on by one month, and reset both sets so Tables[0] holds only the next
 		// month's rows.
 		dt1 = dt1.AddMonths(1);
-		dt2 = dt2.AddMonths(1);
+		dt2 = dt1.AddMonths(1).AddDays(-1);
 		dt = dt.AddMonths(1);
 		td1 = dt1.ToString("yyyy-MM-dd");
 		td2 = dt2.ToString("yyyy-MM-dd");
