@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -36,6 +39,22 @@ namespace WebApplication1
             app.UseEndpoints(endpoints =>
             {
                 endpoints.MapControllerRoute("default", "{controller=Admin}/{action=Index}/{id?}");
+                // The six feeds Mod.Refresh builds, at the addresses they name.
+                var feeds = new Dictionary<string, Func<string>>
+                {
+                    ["/News.rss"] = () => DataBase.rssNews,
+                    ["/NewsSpanish.rss"] = () => DataBase.rssNewsSpanish,
+                    ["/NewsVietnamese.rss"] = () => DataBase.rssNewsVietnamese,
+                    ["/Calendar.rss"] = () => DataBase.rssCalendar,
+                    ["/CalendarSpanish.rss"] = () => DataBase.rssCalendarSpanish,
+                    ["/CalendarVietnamese.rss"] = () => DataBase.rssCalendarVietnamese,
+                };
+                foreach (var feed in feeds)
+                    endpoints.MapGet(feed.Key, context =>
+                    {
+                        context.Response.ContentType = "application/rss+xml; charset=utf-8";
+                        return context.Response.WriteAsync(feed.Value());
+                    });
             });
         }
     }
