@@ -18,12 +18,6 @@ public class FeedTests
         return s;
     }
 
-    // Saves and refreshes; the admin view it then renders belongs to another issue and may be missing.
-    static void Save(System.Net.Http.HttpClient c, string url, params string[] fields)
-    {
-        try { Site.Post(c, url, fields); } catch (AggregateException) { }
-    }
-
     static string Id(string sql, string name) => Site.Rows(sql, new MySqlParameter("@n", name))[0][0].ToString();
 
     [Fact]
@@ -36,12 +30,12 @@ public class FeedTests
             for (int i = 1; i <= 5; i++)
                 Site.M.ExecCMD("INSERT INTO News (NName, NText, NDate, NCat, Author) VALUES (@n, 'x', @d, '', 'admin')",
                     new MySqlParameter("@n", "FeedOld" + i), new MySqlParameter("@d", "2999-01-0" + i));
-            Save(admin, "/Admin/NewsConf", "NewsID", "-1", "NewsName", "FeedNews", "NewsCat", "",
+            Site.Post(admin, "/Admin/NewsConf", "NewsID", "-1", "NewsName", "FeedNews", "NewsCat", "",
                 "rte1", "<p>Feed <b>bold</b></p>\n<p>two &amp; three</p>");
             string id = Id("SELECT ID FROM News WHERE NName=@n", "FeedNews");
             // Newest of the six; the event's save below refreshes the feeds again.
             Site.M.ExecCMD("UPDATE News SET NDate='2999-01-09' WHERE ID=" + id);
-            Save(admin, "/Admin/CalendarConf", "EventID", "-1", "Event Name", "FeedEvent",
+            Site.Post(admin, "/Admin/CalendarConf", "EventID", "-1", "Event Name", "FeedEvent",
                 "EventDate", DateTime.Today.ToString("yyyy-MM-dd"), "EventTime", "10:30", "rte1", "<p>Event text</p>");
             string eid = Id("SELECT ID FROM Event WHERE EDesc=@n", "FeedEvent");
 
@@ -77,7 +71,7 @@ public class FeedTests
     }
 
     [Fact]
-    public void RecurringEventPageShowsItsDatesAndUnknownIdIsNotFound()
+    public void RecurringEventPageShowsItsDates()
     {
         var c = Site.Client();
         try
@@ -87,7 +81,6 @@ public class FeedTests
             Assert.Contains("FeedRec", page);
             Assert.Contains("Rec text", page);
             Assert.Contains(new DateTime(2999, 6, 30).ToShortDateString(), page);
-            Assert.Equal(404, (int)c.GetAsync("/Home/NewsArticle?ID=0").Result.StatusCode);
         }
         finally
         {

@@ -20,8 +20,6 @@ namespace WebApplication1.Controllers
             Mod m = new Mod(_logger);
             DataSet ds = new DataSet();
             m.FillDS("SELECT * FROM News WHERE ID=@id", ds, new MySqlParameter("@id", ID));
-            if (ds.Tables[0].Rows.Count == 0)
-                return NotFound();
 
             ViewData["NewsName"] = ds.Tables[0].Rows[0].ItemArray[1];
             ViewData["NewsText"] = ds.Tables[0].Rows[0].ItemArray[2];
@@ -34,8 +32,6 @@ namespace WebApplication1.Controllers
             Mod m = new Mod(_logger);
             DataSet ds = new DataSet();
             m.FillDS("SELECT * FROM Event WHERE ID=@id", ds, new MySqlParameter("@id", ID));
-            if (ds.Tables[0].Rows.Count == 0)
-                return NotFound();
 
             ViewData["Event Name"] = ds.Tables[0].Rows[0].ItemArray[3];
             ViewData["Event Date"] = DateTime.Parse(ds.Tables[0].Rows[0].ItemArray[1].ToString()).ToShortDateString();
@@ -49,8 +45,6 @@ namespace WebApplication1.Controllers
             Mod m = new Mod(_logger);
             DataSet ds = new DataSet();
             m.FillDS("SELECT * FROM RecEvent WHERE ID=@id", ds, new MySqlParameter("@id", ID));
-            if (ds.Tables[0].Rows.Count == 0)
-                return NotFound();
 
             ViewData["Event Name"] = ds.Tables[0].Rows[0].ItemArray[3];
             ViewData["Start Date"] = DateTime.Parse(ds.Tables[0].Rows[0].ItemArray[1].ToString()).ToShortDateString();
