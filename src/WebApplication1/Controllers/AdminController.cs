@@ -627,7 +627,7 @@ namespace WebApplication1.Controllers
             DataSet ds2 = new DataSet();
             m.FillDS("SELECT * FROM Survey WHERE ID='" + m.SQLString(Request.Form["ID"]) + "'", ds);
 
-            if(ds.Tables[0].Rows[0].ItemArray[6].ToString() != Request.Cookies["user"])
+            if(Convert.ToInt32(Request.Form["ID"]) > -1 && ds.Tables[0].Rows[0].ItemArray[6].ToString() != Request.Cookies["user"])
             {
                 m.FillDS("SELECT * FROM Users WHERE UName='" + m.SQLString(Request.Cookies["user"]) + "'", ds2);
 
@@ -657,7 +657,7 @@ namespace WebApplication1.Controllers
             if (Convert.ToInt32(Request.Form["ID"]) > -1)
                 cmd = "UPDATE Survey SET SName='" + m.SQLString(Request.Form["Title"]) + "', Questions ='" + m.SQLString(qs) + "',  Answers='" + m.SQLString(ans) + "',  Expires='" + m.SQLString(DateTime.Parse(Request.Form["Exp"]).ToString("yyyy-MM-dd")) + "',  Private='" + m.SQLString(Request.Form["Private"]) + "' WHERE ID='" + m.SQLString(Request.Form["ID"]) + "'";
             else
-                cmd = "INSERT INTO Survey VALUES ('" + m.SQLString(Request.Form["Title"]) + "', '" + m.SQLString(qs) + "', '" + m.SQLString(ans) + "', '" + m.SQLString(DateTime.Parse(Request.Form["Exp"]).ToString("yyyy-MM-dd")) + "', '" + m.SQLString(Request.Form["Private"]) + "')";
+                cmd = "INSERT INTO Survey (SName, Questions, Answers, Expires, Private, Author) VALUES ('" + m.SQLString(Request.Form["Title"]) + "', '" + m.SQLString(qs) + "', '" + m.SQLString(ans) + "', '" + m.SQLString(DateTime.Parse(Request.Form["Exp"]).ToString("yyyy-MM-dd")) + "', '" + m.SQLString(Request.Form["Private"]) + "', '" + m.SQLString(Request.Cookies["user"]) + "')";
 
             m.ExecCMD(cmd);
 
