@@ -21,7 +21,7 @@ CREATE TABLE API (MailChimp TEXT, Server VARCHAR(255), FromEmail VARCHAR(255), T
 CREATE TABLE Survey (ID INT AUTO_INCREMENT PRIMARY KEY, SName VARCHAR(255), Questions TEXT, Answers TEXT,
   Expires DATE, Private INT, Author VARCHAR(100));
 CREATE TABLE SurveyResponse (SurveyID INT, Email VARCHAR(255), Token TEXT, Answer TEXT);
-CREATE TABLE Traffic (Clock DATETIME, IPAddr VARCHAR(64), Path TEXT, Agent TEXT);
+CREATE TABLE Traffic (Clock DATETIME(6), IPAddr VARCHAR(64), Path TEXT, Agent TEXT);
 
 INSERT INTO Home VALUES ('', 'Home', '', '');
 -- MailChimp and EmailPW hold 'none', encrypted under the placeholder keys ks3/iv3.
