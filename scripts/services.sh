@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")/.."
 need=""
-command -v mariadbd >/dev/null || need="mariadb-server"
+[ -x /usr/sbin/mariadbd ] || need="mariadb-server"
 /usr/bin/python3 -c "import aiosmtpd" 2>/dev/null || need="$need python3-aiosmtpd"
 if [ -n "$need" ]; then
   apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q $need openssl ca-certificates
