@@ -33,13 +33,14 @@ namespace WebApplication1
 
         public void Configure(IApplicationBuilder app, ILoggerFactory loggerFactory)
         {
-            new Mod(loggerFactory.CreateLogger<Mod>()).Refresh();
+            Mod m = new Mod(loggerFactory.CreateLogger<Mod>());
+            m.Refresh();
 
             app.UseStaticFiles();
             // Every request that is not a static file goes into Traffic (read by the Traffic page).
             app.Use(async (context, next) =>
             {
-                new Mod(loggerFactory.CreateLogger<Mod>()).ExecCMD("INSERT INTO Traffic (Clock, IPAddr, Path, Agent) VALUES (@c, @i, @p, @a)",
+                m.ExecCMD("INSERT INTO Traffic (Clock, IPAddr, Path, Agent) VALUES (@c, @i, @p, @a)",
                     new MySqlParameter("@c", DateTime.Now), new MySqlParameter("@i", context.Connection.RemoteIpAddress?.ToString()),
                     new MySqlParameter("@p", context.Request.Path.ToString()), new MySqlParameter("@a", context.Request.Headers["User-Agent"].ToString()));
                 await next(context);
