@@ -43,6 +43,8 @@ namespace WebApplication1.Controllers
                     {
                         _logger.LogInformation("[" + System.DateTime.Now.ToShortDateString() + " " + System.DateTime.Now.ToLongTimeString() + "] Access Denied - IP Address Locked - Admin Logon Check -  " + HttpContext.Connection.RemoteIpAddress + " - " + Request.Headers["User-Agent"]);
                         Response.Redirect("/Admin/Logon?Locked=true");
+                        filterContext.Result = new RedirectResult("/Admin/Logon?Locked=true");
+                        return;
                     }
 
                     if (Request.Cookies["user"] != null && Request.Cookies["token"] != null)
@@ -206,6 +208,7 @@ namespace WebApplication1.Controllers
             {
                 _logger.LogInformation("[" + System.DateTime.Now.ToShortDateString() + " " + System.DateTime.Now.ToLongTimeString() + "] Admin Logon Check Error  -  " + ex.Message + " - " + ex.StackTrace + " - " + HttpContext.Connection.RemoteIpAddress + " - " + Request.Headers["User-Agent"]);
                 Response.Redirect("/Admin/logon");
+                filterContext.Result = new RedirectResult("/Admin/logon");
             }
         }
 
@@ -491,7 +494,7 @@ namespace WebApplication1.Controllers
 
         public IActionResult Logon(bool Locked = false, bool Denied = false, bool Logoff = false)
         {
-            if (Logoff)
+            if (Logoff && Request.Cookies["user"] != null)
             {
                 string userToken = Encrypt.GenerateToken();
 
