@@ -103,8 +103,9 @@ public class Mod
                             }
                           // Matches occurrence w = column 7 + column 6 * n for n = 0..6. With
                           // column 7 = 1 and column 6 = 2, the 1st, 3rd and 5th occurrences match.
-                          // With column 6 = 0, only occurrence column 7 matches.
-                          if ((int)d.DayOfWeek == (int)ds2.Tables[0].Rows[i].ItemArray[5] && (w == (int)ds2.Tables[0].Rows[i].ItemArray[7] | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] * 2 | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] * 3 | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] * 4 | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] * 5 | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] * 6))
+                          // With column 6 = 0, only occurrence column 7 matches. Only days from
+                          // the start date (column 1) to the end date (column 2) match.
+                          if ((int)d.DayOfWeek == (int)ds2.Tables[0].Rows[i].ItemArray[5] && d >= DateTime.Parse(ds2.Tables[0].Rows[i].ItemArray[1].ToString()) && d <= DateTime.Parse(ds2.Tables[0].Rows[i].ItemArray[2].ToString()) && (w == (int)ds2.Tables[0].Rows[i].ItemArray[7] | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] * 2 | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] * 3 | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] * 4 | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] * 5 | w == (int)ds2.Tables[0].Rows[i].ItemArray[7] + (int)ds2.Tables[0].Rows[i].ItemArray[6] * 6))
 							{
 							// Recurring events take their time from column 8, where one-off events
 							// use column 2.

@@ -21,8 +21,8 @@ public class CalendarTests
     static HttpResponseMessage Save(HttpClient c, string name, DateTime date, string id = "-1") =>
         Site.Post(c, "/Admin/CalendarConf", "Event Name", name, "EventDate", Day(date), "EventTime", "10:30", "rte1", "<p>x</p>", "EventID", id);
 
-    static HttpResponseMessage SaveRec(HttpClient c, string name, string week, string id = "-1") =>
-        Site.Post(c, "/Admin/CalendarRecConf", "Event Name", name, "StartDate", Day(First), "EndDate", Day(First.AddMonths(3).AddDays(-1)),
+    static HttpResponseMessage SaveRec(HttpClient c, string name, string week, string id = "-1", int startDay = 1) =>
+        Site.Post(c, "/Admin/CalendarRecConf", "Event Name", name, "StartDate", Day(First.AddDays(startDay - 1)), "EndDate", Day(First.AddMonths(3).AddDays(-1)),
             "EventTime", "18:00", "rte1", "x", "Day", "2", "Week", week, "RecurWeek", "0", "EventID", id);
 
     [Fact]
@@ -61,12 +61,14 @@ public class CalendarTests
         }
         Assert.Contains("<option value=\"2\" selected=\"selected\">Tuesday", Site.Get(a, "/Admin/CalendarRecEvent?ID=" + id));
 
-        SaveRec(a, "CalRecurB", "1", id);
-        Assert.Contains("CalRecurB", Cell(Page(a, 0), 1 + (9 - (int)First.DayOfWeek) % 7));
+        // Starting on the 8th, after this month's 1st Tuesday: it shows from next month's.
+        SaveRec(a, "CalRecurB", "1", id, 8);
+        Assert.DoesNotContain("CalRecurB", Page(a, 0));
+        Assert.Contains("CalRecurB", Cell(Page(a, 1), 1 + (9 - (int)First.AddMonths(1).DayOfWeek) % 7));
 
         Site.Post(a, "/Admin/CalendarRecDel", "EventID", id);
         Assert.Empty(Site.Rows("SELECT * FROM RecEvent WHERE ID=" + id));
-        Assert.DoesNotContain("CalRecur", Page(a, 0));
+        Assert.DoesNotContain("CalRecur", Page(a, 1));
     }
 
     [Fact]
