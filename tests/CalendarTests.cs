@@ -84,6 +84,12 @@ public class CalendarTests
             foreach (var res in new[] { Save(u, "CalTaken", First, id), Site.Post(u, "/Admin/CalendarDel", "EventID", id),
                 SaveRec(u, "CalTaken", "1", rid), Site.Post(u, "/Admin/CalendarRecDel", "EventID", rid) })
                 Assert.Equal("/Admin/Index?NoAdmin=true", res.Headers.Location.ToString());
+            // Opening the other's event is refused before its data is read out.
+            foreach (var res in new[] { u.GetAsync("/Admin/CalendarEvent?ID=" + id).Result, u.GetAsync("/Admin/CalendarRecEvent?ID=" + rid).Result })
+            {
+                Assert.Equal("/Admin/Index?NoAdmin=true", res.Headers.Location.ToString());
+                Assert.DoesNotContain("CalOthers", res.Content.ReadAsStringAsync().Result);
+            }
             Assert.Equal("CalOthers", Site.Rows("SELECT EDesc FROM Event WHERE ID=" + id)[0][0]);
             Assert.Equal("CalOthersRec", Site.Rows("SELECT EDesc FROM RecEvent WHERE ID=" + rid)[0][0]);
         }

@@ -69,10 +69,13 @@ public class NewsTests
             var events = Site.User("news_ev", 0, 2, 1, 0, 0, 0, 0, 0, 0, 0);
             var admin = Site.User("news_l2", 0, 0, 2, 0, 0, 0, 0, 0, 0, 0);
             Site.M.ExecCMD("INSERT INTO News (NName, NText, NDate, NCat, Author) VALUES ('newsT Other', 'x', '2001-01-01', '', 'admin')");
+            Site.M.ExecCMD("INSERT INTO NCat (NName) VALUES ('newsT cat')");
             string id = Id("newsT Other").ToString();
             foreach (var c in new[] { own, events })
             {
-                Assert.Equal("/Admin/Index?NoAdmin=true", Loc(c.GetAsync("/Admin/NewsArticle?ID=" + id).Result));
+                var res = c.GetAsync("/Admin/NewsArticle?ID=" + id).Result;
+                Assert.Equal("/Admin/Index?NoAdmin=true", Loc(res));
+                Assert.DoesNotContain("newsT Other", Text(res));
                 Assert.Equal("/Admin/Index?NoAdmin=true", Loc(Site.Post(c, "/Admin/NewsConf", "NewsID", id, "NewsName", "newsT Changed", "rte1", "y", "NewsCat", "")));
                 Assert.Equal("/Admin/Index?NoAdmin=true", Loc(Site.Post(c, "/Admin/NewsDel", "NewsID", id)));
             }

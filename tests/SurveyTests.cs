@@ -79,6 +79,9 @@ public class SurveyTests
             Assert.Equal(n + "w", row[1]);
             Assert.Null(Save(w, row[0].ToString(), n, "q0", "Q2").Headers.Location);
             Assert.Equal("/Admin/Index?NoAdmin=True", Save(o, row[0].ToString(), n, "q0", "Q3").Headers.Location.ToString());
+            var res = o.GetAsync("/Admin/Survey?ID=" + row[0]).Result;
+            Assert.Equal("/Admin/Index?NoAdmin=True", res.Headers.Location.ToString());
+            Assert.DoesNotContain("Q2", res.Content.ReadAsStringAsync().Result);
             Assert.Equal("Q2|", Site.Rows("SELECT Questions FROM Survey WHERE SName=@p", P(n))[0][0]);
         }
         finally

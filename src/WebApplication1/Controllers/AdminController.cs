@@ -684,6 +684,7 @@ namespace WebApplication1.Controllers
                     if((Int32)ds2.Tables[0].Rows[0].ItemArray[13] < 2)
                     {
                         Response.Redirect("/Admin/Index?NoAdmin=True");
+                        return Redirect("/Admin/Index?NoAdmin=True");
                     }
                 }
 
@@ -738,6 +739,7 @@ namespace WebApplication1.Controllers
                 if ((Int32)ds2.Tables[0].Rows[0].ItemArray[6] < 2 && ds.Tables[0].Rows[0].ItemArray[5].ToString() != Request.Cookies["user"])
                 {
                     Response.Redirect("/Admin/Index?NoAdmin=true");
+                    return Redirect("/Admin/Index?NoAdmin=true");
                 }
 
                 ViewData["NewsName"] = ds.Tables[0].Rows[0].ItemArray[1];
@@ -917,6 +919,7 @@ namespace WebApplication1.Controllers
                 if ((Int32)ds2.Tables[0].Rows[0].ItemArray[5] < 2 && ds.Tables[0].Rows[0].ItemArray[9].ToString() != Request.Cookies["user"])
                 {
                     Response.Redirect("/Admin/Index?NoAdmin=true");
+                    return Redirect("/Admin/Index?NoAdmin=true");
                 }
 
                 d = DateTime.Parse(ds.Tables[0].Rows[0].ItemArray[1].ToString());
@@ -955,6 +958,7 @@ namespace WebApplication1.Controllers
                 if ((Int32)ds2.Tables[0].Rows[0].ItemArray[5] < 2 && ds.Tables[0].Rows[0].ItemArray[5].ToString() != Request.Cookies["user"])
                 {
                     Response.Redirect("/Admin/Index?NoAdmin=true");
+                    return Redirect("/Admin/Index?NoAdmin=true");
                 }
 
 
