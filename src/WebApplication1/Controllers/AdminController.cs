@@ -138,7 +138,7 @@ namespace WebApplication1.Controllers
                                     }
                                 }
 
-                                if (action == "Upload")
+                                if (action == "Upload" || action == "UploadFile")
                                 {
                                     if ((Int32)users.Tables[0].Rows[0].ItemArray[10] < 1)
                                     {
@@ -1133,19 +1133,21 @@ namespace WebApplication1.Controllers
 
             while(System.IO.File.Exists(Path.Combine(folder, fileName)))
             {
-                char num = fileName[fileName.LastIndexOf(".") - 1];
+                // The number goes before the extension, or at the end of a name without one.
+                int dot = fileName.LastIndexOf(".") > 0 ? fileName.LastIndexOf(".") : fileName.Length;
+                char num = fileName[dot - 1];
                 if (Char.IsDigit(num))
                 {
                     int num2 = Convert.ToInt16(num.ToString());
                     num2++;
-                    fileName = fileName.Replace((num2 - 1) + ".", num2 + ".");
+                    fileName = fileName.Remove(dot - 1, 1).Insert(dot - 1, num2.ToString());
                 } else
                 {
-                    fileName = fileName.Replace(".", 2 + ".");
+                    fileName = fileName.Insert(dot, "2");
                 }
             }
 
-            Stream stream = System.IO.File.Create(Path.Combine(folder, fileName));
+            using Stream stream = System.IO.File.Create(Path.Combine(folder, fileName));
             files[0].CopyTo(stream);
             stream.Close();
 
