@@ -21,7 +21,7 @@ public class Mod
       /// Calendar slot r covers the calendar month r months from this one, from its first to its
       /// last day, both days included.
       /// </summary>
-      public async void Refresh(){
+      public void Refresh(){
         _logger.LogInformation("[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] Refreshing Data...");
       	DateTime dt1 = DateTime.Today.AddDays(1 - DateTime.Today.Day);
       	DateTime dt2 = dt1.AddMonths(1).AddDays(-1);

@@ -101,4 +101,20 @@ public class CalendarTests
             Site.M.Refresh();
         }
     }
+
+    // A database error during a refresh reaches the caller instead of ending the process.
+    [Fact]
+    public void RefreshErrorReachesCaller()
+    {
+        Site.M.ExecCMD("RENAME TABLE Event TO EventGone");
+        try
+        {
+            Assert.Throws<MySqlException>(() => Site.M.Refresh());
+        }
+        finally
+        {
+            Site.M.ExecCMD("RENAME TABLE EventGone TO Event");
+            Site.M.Refresh();
+        }
+    }
 }
