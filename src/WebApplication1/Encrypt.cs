@@ -152,7 +152,7 @@ private static RNGCryptoServiceProvider rngCsp = new RNGCryptoServiceProvider();
         /// </summary>
         public static byte[] GenIV()
         {
-            Aes newaes = Aes.Create();
+            using Aes newaes = Aes.Create();
             newaes.GenerateIV();
             return newaes.IV;
         }
@@ -162,7 +162,7 @@ private static RNGCryptoServiceProvider rngCsp = new RNGCryptoServiceProvider();
         /// </summary>
         public static byte[] GenKey()
         {
-            Aes newaes = Aes.Create();
+            using Aes newaes = Aes.Create();
             newaes.GenerateKey();
             return newaes.Key;
         }

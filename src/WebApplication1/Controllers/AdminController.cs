@@ -280,12 +280,12 @@ namespace WebApplication1.Controllers
                         html += "You still have not completed this survey yet. Please complete the survey by clicking the link below.<br /><br />";
                         html += "<a href='" + link + "'>" + link + "</a>";
 
-                        SmtpClient client = new SmtpClient(dsapi.Tables[0].Rows[0].ItemArray[1].ToString(), 587);
+                        using SmtpClient client = new SmtpClient(dsapi.Tables[0].Rows[0].ItemArray[1].ToString(), 587);
                         client.UseDefaultCredentials = false;
                         client.Credentials = new NetworkCredential(dsapi.Tables[0].Rows[0].ItemArray[2].ToString(), Encrypt.DecryptString(dsapi.Tables[0].Rows[0].ItemArray[4].ToString(), ks3, iv3));
                         client.EnableSsl = true;
 
-                        MailMessage mail = new MailMessage();
+                        using MailMessage mail = new MailMessage();
                         mail.From = new MailAddress(dsapi.Tables[0].Rows[0].ItemArray[2].ToString());
                         mail.To.Add(email);
                         mail.Subject = "Survey from " + DataBase.host;
@@ -344,12 +344,12 @@ namespace WebApplication1.Controllers
                     html += "Please complete the survey by clicking the link below.<br /><br />";
                     html += "<a href='" + link + "'>" + link + "</a>";
 
-                    SmtpClient client = new SmtpClient(dsapi.Tables[0].Rows[0].ItemArray[1].ToString(), 587);
+                    using SmtpClient client = new SmtpClient(dsapi.Tables[0].Rows[0].ItemArray[1].ToString(), 587);
                     client.UseDefaultCredentials = false;
                     client.Credentials = new NetworkCredential(dsapi.Tables[0].Rows[0].ItemArray[2].ToString(), Encrypt.DecryptString(dsapi.Tables[0].Rows[0].ItemArray[4].ToString(), ks3, iv3));
                     client.EnableSsl = true;
 
-                    MailMessage mail = new MailMessage();
+                    using MailMessage mail = new MailMessage();
                     mail.From = new MailAddress(dsapi.Tables[0].Rows[0].ItemArray[2].ToString());
                     mail.To.Add(email);
                     mail.Subject = "Survey from " + DataBase.host;
