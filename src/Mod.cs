@@ -357,8 +357,8 @@ public class Mod
 
                   Item itemSpanish = new Item();
                   Item itemV = new Item();
-                  // Unlike news, a failed translation still adds both translated items, holding
-                  // only the fields set before the failure.
+                  // As with news, a translated item is added only if its translation was done
+                  // (its date, set last, is there).
                   try
                   {
                   itemSpanish.Body = Yandex.Translate(System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(regexArticle.Replace(eventDescs[k], "> <"), "<(.|\\n)*?>", string.Empty)).Replace("\n", " ").Replace("  ", " "), "en-es");
@@ -386,8 +386,10 @@ public class Mod
                     itemV.Link = new Uri("https://" + DataBase.host +"/Home/CalendarEvent?ID=" + eventIDs[k]);
                   } 
                   feed.Items.Add(item);
-                  feedSpanish.Items.Add(itemSpanish);
-                  feedV.Items.Add(itemV);
+                  if (itemSpanish.PublishDate != DateTime.MinValue)
+                    feedSpanish.Items.Add(itemSpanish);
+                  if (itemV.PublishDate != DateTime.MinValue)
+                    feedV.Items.Add(itemV);
                 }
               }
             }
