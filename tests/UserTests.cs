@@ -14,6 +14,7 @@ public class UserTests
             Assert.Contains("<h2>News</h2>", Site.Get(c, "/Admin/News"));
             Assert.Equal("/Admin/Index?NoAccess=true", Loc(c.GetAsync("/Admin/Users").Result));
             Assert.Equal("/Admin/Index?NoAccess=true", Loc(c.GetAsync("/Admin/UserDel?u=admin").Result));
+            Assert.Equal("/Admin/Index?NoAccess=true", Loc(c.GetAsync("/Admin/SurveyAudit?ID=1").Result));
             Assert.Single(Site.Rows("SELECT * FROM Users WHERE UName='admin'"));
             Assert.Contains("You have no access", Site.Get(c, "/Admin/Index?NoAccess=true"));
         }

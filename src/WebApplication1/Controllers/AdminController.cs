@@ -83,7 +83,7 @@ namespace WebApplication1.Controllers
                                     }
                                 }
 
-                                if (action == "Calendar" || action == "CalendarConf" || action == "CalendarDel" || action == "CalendarEvent" || action == "CalendarRecEvent" || action == "CalendarRecConf")
+                                if (action == "Calendar" || action == "CalendarConf" || action == "CalendarDel" || action == "CalendarEvent" || action == "CalendarRecEvent" || action == "CalendarRecConf" || action == "CalendarRecDel")
                                 {
                                     if ((Int32)users.Tables[0].Rows[0].ItemArray[5] < 1)
                                     {
@@ -171,7 +171,7 @@ namespace WebApplication1.Controllers
                                     }
                                 }
 
-                                if (action == "Survey" || action == "Surveys" || action == "SurveyStart" || action == "SurveyRemind" || action == "SurveyResults" || action == "SurveyConf")
+                                if (action == "Survey" || action == "Surveys" || action == "SurveyStart" || action == "SurveyRemind" || action == "SurveyResults" || action == "SurveyConf" || action == "SurveyAudit")
                                 {
                                     if ((Int32)users.Tables[0].Rows[0].ItemArray[13] < 1)
                                     {
