@@ -431,7 +431,7 @@ namespace WebApplication1.Controllers
                 ViewData["PageCat"] = ds.Tables[0].Rows[0].ItemArray[8];
                 ViewData["EUsers"] = ds.Tables[0].Rows[0].ItemArray[9];
                 ViewData["Upload"] = ds.Tables[0].Rows[0].ItemArray[10];
-                ViewData["OOOHome"] = ds.Tables[0].Rows[0].ItemArray[11];
+                ViewData["HOpt"] = ds.Tables[0].Rows[0].ItemArray[11];
                 ViewData["API"] = ds.Tables[0].Rows[0].ItemArray[12];
                 ViewData["Survey"] = ds.Tables[0].Rows[0].ItemArray[13];
             }
