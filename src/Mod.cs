@@ -321,10 +321,10 @@ public class Mod
         feedSpanish.Title = DataBase.host + " Calendar";
         feedSpanish.Copyright = DateTime.Now.Year + " - " + DataBase.host;
 
-        Feed feedV = new Feed();
-        feedV.Link = new Uri("https://" + DataBase.host +"/CalendarVietnamese.rss");
-        feedV.Title = DataBase.host + " Calendar";
-        feedV.Copyright = DateTime.Now.Year + " - " + DataBase.host;
+        Feed feedVietnamese = new Feed();
+        feedVietnamese.Link = new Uri("https://" + DataBase.host +"/CalendarVietnamese.rss");
+        feedVietnamese.Title = DataBase.host + " Calendar";
+        feedVietnamese.Copyright = DateTime.Now.Year + " - " + DataBase.host;
 
         // i is the day, 1..31, and j the month slot, 0..15. Index 0 is never filled because d.Day
         // is at least 1.
@@ -356,7 +356,7 @@ public class Mod
                   item.PublishDate = DateTime.Parse(de.ToShortDateString() + " " + eventTimes[k]);
 
                   Item itemSpanish = new Item();
-                  Item itemV = new Item();
+                  Item itemVietnamese = new Item();
                   // As with news, a translated item is added only if its translation was done
                   // (its date, set last, is there).
                   try
@@ -365,9 +365,9 @@ public class Mod
                   itemSpanish.Title = Yandex.Translate(events[k], "en-es");
                   itemSpanish.PublishDate = DateTime.Parse(de.ToShortDateString() + " " + eventTimes[k]);
                   
-                  itemV.Body = Yandex.Translate(System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(regexArticle.Replace(eventDescs[k], "> <"), "<(.|\\n)*?>", string.Empty)).Replace("\n", " ").Replace("  ", " "), "en-vi");
-                  itemV.Title = Yandex.Translate(events[k], "en-vi");
-                  itemV.PublishDate = DateTime.Parse(de.ToShortDateString() + " " + eventTimes[k]);
+                  itemVietnamese.Body = Yandex.Translate(System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(regexArticle.Replace(eventDescs[k], "> <"), "<(.|\\n)*?>", string.Empty)).Replace("\n", " ").Replace("  ", " "), "en-vi");
+                  itemVietnamese.Title = Yandex.Translate(events[k], "en-vi");
+                  itemVietnamese.PublishDate = DateTime.Parse(de.ToShortDateString() + " " + eventTimes[k]);
                   
                   }
                   catch{}
@@ -377,19 +377,19 @@ public class Mod
                   {
                     item.Link = new Uri("https://" + DataBase.host +"/Home/CalendarRecEvent?ID=" + eventIDs[k].Replace("[REC]", ""));
                     itemSpanish.Link = new Uri("https://" + DataBase.host +"/Home/CalendarRecEvent?ID=" + eventIDs[k].Replace("[REC]", ""));
-                    itemV.Link = new Uri("https://" + DataBase.host +"/Home/CalendarRecEvent?ID=" + eventIDs[k].Replace("[REC]", ""));
+                    itemVietnamese.Link = new Uri("https://" + DataBase.host +"/Home/CalendarRecEvent?ID=" + eventIDs[k].Replace("[REC]", ""));
                   }
                   else
                   {
                     item.Link = new Uri("https://" + DataBase.host +"/Home/CalendarEvent?ID=" + eventIDs[k]);
                     itemSpanish.Link = new Uri("https://" + DataBase.host +"/Home/CalendarEvent?ID=" + eventIDs[k]);
-                    itemV.Link = new Uri("https://" + DataBase.host +"/Home/CalendarEvent?ID=" + eventIDs[k]);
+                    itemVietnamese.Link = new Uri("https://" + DataBase.host +"/Home/CalendarEvent?ID=" + eventIDs[k]);
                   } 
                   feed.Items.Add(item);
                   if (itemSpanish.PublishDate != DateTime.MinValue)
                     feedSpanish.Items.Add(itemSpanish);
-                  if (itemV.PublishDate != DateTime.MinValue)
-                    feedV.Items.Add(itemV);
+                  if (itemVietnamese.PublishDate != DateTime.MinValue)
+                    feedVietnamese.Items.Add(itemVietnamese);
                 }
               }
             }
@@ -401,7 +401,7 @@ public class Mod
         // rewritten as utf-8.
         string rssCalendar = feed.Serialize().Replace("GMT</pubDate>", "MST</pubDate>").Replace("<rss", "<?xml-stylesheet title=\"XSL_formatting\" type=\"text/xsl\" href=\"/RSS.XSL\"?>\n<rss").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "<?xml version =\"1.0\" encoding=\"utf-8\"?>");
         string rssCalendarSpanish = feedSpanish.Serialize().Replace("GMT</pubDate>", "MST</pubDate>").Replace("<rss", "<?xml-stylesheet title=\"XSL_formatting\" type=\"text/xsl\" href=\"/RSS.XSL\"?>\n<rss").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "<?xml version =\"1.0\" encoding=\"utf-8\"?>");
-        string rssCalendarVietnamese = feedV.Serialize().Replace("GMT</pubDate>", "MST</pubDate>").Replace("<rss", "<?xml-stylesheet title=\"XSL_formatting\" type=\"text/xsl\" href=\"/RSS.XSL\"?>\n<rss").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "<?xml version =\"1.0\" encoding=\"utf-8\"?>");
+        string rssCalendarVietnamese = feedVietnamese.Serialize().Replace("GMT</pubDate>", "MST</pubDate>").Replace("<rss", "<?xml-stylesheet title=\"XSL_formatting\" type=\"text/xsl\" href=\"/RSS.XSL\"?>\n<rss").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "<?xml version =\"1.0\" encoding=\"utf-8\"?>");
         string rssNews = feedNews.Serialize().Replace("GMT</pubDate>", "MST</pubDate>").Replace("<rss", "<?xml-stylesheet title=\"XSL_formatting\" type=\"text/xsl\" href=\"/RSS.XSL\"?>\n<rss").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "<?xml version =\"1.0\" encoding=\"utf-8\"?>");
         string rssNewsSpanish = feedNewsSpanish.Serialize().Replace("GMT</pubDate>", "MST</pubDate>").Replace("<rss", "<?xml-stylesheet title=\"XSL_formatting\" type=\"text/xsl\" href=\"/RSS.XSL\"?>\n<rss").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "<?xml version =\"1.0\" encoding=\"utf-8\"?>");
         string rssNewsVietnamese = feedNewsVietnamese.Serialize().Replace("GMT</pubDate>", "MST</pubDate>").Replace("<rss", "<?xml-stylesheet title=\"XSL_formatting\" type=\"text/xsl\" href=\"/RSS.XSL\"?>\n<rss").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "<?xml version =\"1.0\" encoding=\"utf-8\"?>");
