@@ -136,7 +136,7 @@ public class Mod
 	}  
 	_logger.LogInformation("[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] Generating Feeds");
 	//Start Generate RSS Here
-    System.Threading.Tasks.Task.Run(new System.Func<System.Threading.Tasks.Task>(GenerateFeeds));
+    System.Threading.Tasks.Task.Run(GenerateFeeds);
     DataBase.LastRefresh = DateTime.Now;
     _logger.LogInformation("[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] Data Refresh Completed");
 }
@@ -209,8 +209,7 @@ public class Mod
     /// </summary>
     public string SQLString(string s)
     {
-      s = MySqlHelper.EscapeString(s);
-      return s;
+      return MySqlHelper.EscapeString(s);
     }
 
     /// <summary>
@@ -236,8 +235,7 @@ public class Mod
     /// </summary>
     public async System.Threading.Tasks.Task GenerateFeeds()
     {
-      System.Threading.Tasks.Task<string[]> startWork = GenerateFeedsAsync();
-      string[] s = await startWork;
+      string[] s = await GenerateFeedsAsync();
       DataBase.rssCalendar = s[0];
       DataBase.rssCalendarSpanish = s[1];
       DataBase.rssCalendarVietnamese = s[2];
@@ -406,9 +404,7 @@ public class Mod
         string rssNewsSpanish = feedNewsSpanish.Serialize().Replace("GMT</pubDate>", "MST</pubDate>").Replace("<rss", "<?xml-stylesheet title=\"XSL_formatting\" type=\"text/xsl\" href=\"/RSS.XSL\"?>\n<rss").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "<?xml version =\"1.0\" encoding=\"utf-8\"?>");
         string rssNewsVietnamese = feedNewsVietnamese.Serialize().Replace("GMT</pubDate>", "MST</pubDate>").Replace("<rss", "<?xml-stylesheet title=\"XSL_formatting\" type=\"text/xsl\" href=\"/RSS.XSL\"?>\n<rss").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "<?xml version =\"1.0\" encoding=\"utf-8\"?>");
 
-        string[] rssRefs = new string[6]{rssCalendar, rssCalendarSpanish, rssCalendarVietnamese, rssNews, rssNewsSpanish, rssNewsVietnamese};
-
-        return rssRefs;
+        return new string[6]{rssCalendar, rssCalendarSpanish, rssCalendarVietnamese, rssNews, rssNewsSpanish, rssNewsVietnamese};
     }
 
     }
