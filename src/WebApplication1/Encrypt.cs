@@ -131,15 +131,15 @@ private static RNGCryptoServiceProvider rngCsp = new RNGCryptoServiceProvider();
                 string x = "";
             for (int i = 1; i <= 25; i++)
             {
-                byte[] uintBuffer = new byte[1];
+                byte[] byteBuffer = new byte[1];
                 char c;
 
                     do
                     {
-                    rngCsp.GetBytes(uintBuffer);
-                    } while (uintBuffer[0] > ("ABCDEFGHIJKLMNOPQRSTUVWXYZ" + "0123456789" + "abcdefghijklmnopqrstuvwxyz").Length - 1);
+                    rngCsp.GetBytes(byteBuffer);
+                    } while (byteBuffer[0] > ("ABCDEFGHIJKLMNOPQRSTUVWXYZ" + "0123456789" + "abcdefghijklmnopqrstuvwxyz").Length - 1);
 
-                    c = ("ABCDEFGHIJKLMNOPQRSTUVWXYZ" + "0123456789" + "abcdefghijklmnopqrstuvwxyz").ToCharArray()[uintBuffer[0]];
+                    c = ("ABCDEFGHIJKLMNOPQRSTUVWXYZ" + "0123456789" + "abcdefghijklmnopqrstuvwxyz").ToCharArray()[byteBuffer[0]];
 
                 x = x + c.ToString();
             }
