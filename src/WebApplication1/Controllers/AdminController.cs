@@ -500,7 +500,7 @@ namespace WebApplication1.Controllers
 
                 Mod m = new Mod(_logger);
 
-                m.ExecCMD("UPDATE Users SET Token='" + m.SQLString(Encrypt.EncryptString(userToken, ks2, iv2)) + "' WHERE UName='" + m.SQLString(Request.Cookies["user"].ToString()) + "'");
+                m.ExecCMD("UPDATE Users SET Token='" + m.SQLString(Encrypt.EncryptString(userToken, ks2, iv2)) + "' WHERE UName='" + m.SQLString(Request.Cookies["user"]) + "'");
                 Response.Cookies.Delete("user");
                 Response.Cookies.Delete("token");
             }
