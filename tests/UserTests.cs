@@ -29,7 +29,7 @@ public class UserTests
         Assert.Contains("UserDetails?u=users_edit", Site.Get(a, "/Admin/Users"));
         string page = Site.Get(a, "/Admin/UserDetails?u=users_edit");
         Assert.Contains("name=\"OUser\" value=\"users_edit\"", page);
-        // HomeOpt's level comes in ViewData["OOOHome"] for the HOpt select.
+        // HomeOpt's level comes in ViewData["HOpt"] for the HOpt select.
         Assert.Matches("name=\"HOpt\">\\s*<option>0</option>\\s*<option>1</option>\\s*<option selected=\"selected\">2<", page);
         Assert.Contains("<option selected=\"selected\">0</option>", Site.Get(a, "/Admin/UserDetails"));
 
